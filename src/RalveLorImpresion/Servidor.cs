@@ -144,7 +144,8 @@ namespace RalveLor.Impresion
         static RSACryptoServiceProvider ClaveEquipo()
         {
             CspParameters cp = new CspParameters(24, "Microsoft Enhanced RSA and AES Cryptographic Provider", "RalveLorImpresion-identidad");
-            cp.Flags = CspProviderFlags.UseNonExportableKey;
+            // Mono guarda la clave en archivos: al persistirla exporta la parte privada, y con esta bandera falla.
+            if (Type.GetType("Mono.Runtime") == null) cp.Flags = CspProviderFlags.UseNonExportableKey;
             return new RSACryptoServiceProvider(2048, cp) { PersistKeyInCsp = true };
         }
 
