@@ -133,7 +133,7 @@ namespace RalveLor.Impresion
             {
                 WindowState = FormWindowState.Minimized;
                 ShowInTaskbar = false;
-                Load += (s, e) => Hide();
+                Shown += (s, e) => Hide();
             }
         }
 
