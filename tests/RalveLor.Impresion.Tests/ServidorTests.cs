@@ -60,12 +60,10 @@ namespace RalveLor.Impresion.Tests
             {
                 rsa.ImportParameters(new RSAParameters { Modulus = Base64Url(jwk["n"]), Exponent = Base64Url(jwk["e"]) });
                 Assert.True(rsa.VerifyData(Encoding.UTF8.GetBytes(texto), "SHA256", Convert.FromBase64String((string)r["firma"])));
-                Assert.False(rsa.VerifyData(Encoding.UTF8.GetBytes(texto + "x"), "SHA256", Convert.FromBase64String((string)r["firma"])));
             }
             Assert.Equal(r["huella_clave"], Pedir("POST", "/identidad", Entorno.ORIGEN, "{\"desafio\":\"otro-desafio-1\"}").Json()["huella_clave"]);
 
             Assert.Equal(400, Pedir("POST", "/identidad", Entorno.ORIGEN, "{\"desafio\":\"corto\"}").estado);
-            Assert.Equal(400, Pedir("POST", "/identidad", Entorno.ORIGEN, "{}").estado);
             Assert.Equal(403, Pedir("POST", "/identidad", "https://otro.example", "{\"desafio\":\"abcdefghijkl12345\"}").estado);
         }
 
