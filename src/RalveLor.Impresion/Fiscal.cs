@@ -77,14 +77,15 @@ namespace RalveLor.Impresion
             return ser.Serialize(r.ADiccionario());
         }
 
-        // Una impresión fiscal por máquina/documento aunque se reintente.
+        // Una impresión fiscal por máquina/documento aunque se reintente; sin documento_id no hay reintento que reconocer.
         static ResultadoFiscal ImprimirUnaVez(IFiscal c, Maquina m, Dictionary<string, object> carga)
         {
+            if (string.IsNullOrEmpty(Maquina.Txt(carga, "documento_id"))) return c.Imprimir(m, carga);
             string idem = m.serial + "|" + Maquina.Txt(carga, "tipo") + "|" + Maquina.Txt(carga, "documento_id");
             string archivo = Path.Combine(CarpetaDatos(), "fiscal_impresos.json");
             var ser = new System.Web.Script.Serialization.JavaScriptSerializer();
             var mapa = new Dictionary<string, object>();
-            try { if (File.Exists(archivo)) mapa = ser.Deserialize<Dictionary<string, object>>(File.ReadAllText(archivo, Encoding.UTF8)); } catch { }
+            try { if (File.Exists(archivo)) mapa = ser.Deserialize<Dictionary<string, object>>(File.ReadAllText(archivo, Encoding.UTF8)); } catch (Exception e) { return ResultadoFiscal.Falla("No se pudo leer el registro de documentos impresos: " + e.Message); }
             object previo;
             if (mapa.TryGetValue(idem, out previo) && previo is Dictionary<string, object>)
             {
@@ -146,7 +147,7 @@ namespace RalveLor.Impresion
                 if (File.Exists(archivo))
                     return new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Contadores>(File.ReadAllText(archivo, Encoding.UTF8));
             }
-            catch { }
+            catch (Exception e) { throw new IOException("No se pudieron leer los contadores de la máquina: " + e.Message, e); }
             return new Contadores();
         }
         static void Guardar(Maquina m, Contadores e)

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using Xunit;
 
 namespace RalveLor.Impresion.Tests
@@ -33,9 +34,11 @@ namespace RalveLor.Impresion.Tests
             Assert.Equal("00000001", Documento("FAC-1", "factura", "F-1")["numero_fiscal"]);   // reintento
             Assert.Equal("00000002", Documento("fac-1", "factura", "F-2")["numero_fiscal"]);
             Assert.Equal("00000001", Documento("fac-2", "factura", "F-2")["numero_fiscal"]);   // otra máquina
+            Assert.Equal("00000003", Documento("fac-1", "factura", null)["numero_fiscal"]);     // sin documento_id, cada uno se imprime
+            Assert.Equal("00000004", Documento("fac-1", "factura", null)["numero_fiscal"]);
 
             Dictionary<string, object> e = Pedir("/fiscal/estado", new { impresora = Maquina("fac-1") });
-            Assert.Equal("00000002", e["ultima_factura"]);
+            Assert.Equal("00000004", e["ultima_factura"]);
             Assert.Null(e["ultima_nota_credito"]);
             Assert.Equal("00000001", e["z"]);
         }
@@ -64,6 +67,25 @@ namespace RalveLor.Impresion.Tests
             Assert.Contains("Falta la máquina fiscal", error(new { marca = "simulador" }, new { tipo = "factura", renglones = new[] { Renglon(1, 1) } }));
             Assert.Contains("Bematech aún no está disponible", error(new { marca = "bematech", serial = "B1" }, new { tipo = "factura", renglones = new[] { Renglon(1, 1) } }));
             Assert.Null(Pedir("/fiscal/estado", new { impresora = m })["ultima_factura"]);
+        }
+
+        [Fact]
+        public void Con_un_archivo_de_datos_ilegible_no_se_imprime_ni_se_pierde()
+        {
+            string registro = Path.Combine(Fiscal.CarpetaDatos(), "fiscal_impresos.json");
+            string contadores = Path.Combine(Fiscal.CarpetaDatos(), "fiscal_sim_ILEG-1.json");
+            Assert.Equal("00000001", Documento("ileg-1", "factura", "I-1")["numero_fiscal"]);
+            string guardado = File.ReadAllText(registro);
+            try
+            {
+                File.WriteAllText(registro, "{\"ILEG-1|factura|I-1\":{\"numero_fiscal\":\"0000");
+                Assert.Contains("No se pudo leer el registro", (string)Documento("ileg-1", "factura", "I-1")["error"]);
+                Assert.Equal("{\"ILEG-1|factura|I-1\":{\"numero_fiscal\":\"0000", File.ReadAllText(registro));
+            }
+            finally { File.WriteAllText(registro, guardado); }
+
+            File.WriteAllText(contadores, "{\"facturas\":1,\"no");
+            Assert.Contains("No se pudieron leer los contadores", (string)Documento("ileg-1", "factura", "I-2")["error"]);
         }
 
         [Fact]
