@@ -75,12 +75,12 @@ namespace RalveLor.Impresion.Tests
             string registro = Path.Combine(Fiscal.CarpetaDatos(), "fiscal_impresos.json");
             string contadores = Path.Combine(Fiscal.CarpetaDatos(), "fiscal_sim_ILEG-1.json");
             Assert.Equal("00000001", Documento("ileg-1", "factura", "I-1")["numero_fiscal"]);
-            string guardado = File.ReadAllText(registro);
+            string guardado = File.ReadAllText(registro), truncado = "{\"ILEG-1|factura|I-1\":{\"numero_fiscal\":\"0000";
             try
             {
-                File.WriteAllText(registro, "{\"ILEG-1|factura|I-1\":{\"numero_fiscal\":\"0000");
+                File.WriteAllText(registro, truncado);
                 Assert.Contains("No se pudo leer el registro", (string)Documento("ileg-1", "factura", "I-1")["error"]);
-                Assert.Equal("{\"ILEG-1|factura|I-1\":{\"numero_fiscal\":\"0000", File.ReadAllText(registro));
+                Assert.Equal(truncado, File.ReadAllText(registro));
             }
             finally { File.WriteAllText(registro, guardado); }
 
