@@ -7,7 +7,7 @@ namespace RalveLor.Impresion
 {
     /// <summary>
     /// Configuración del cliente: qué sitios pueden usarlo y dónde guarda el archivo.
-    /// Vive en %AppData%\VenZisImpresion\config.json
+    /// Vive en %AppData%\RalveLorImpresion\config.json
     /// </summary>
     public class Config
     {
