@@ -120,7 +120,7 @@ namespace RalveLor.Impresion
             try
             {
                 servidor.Iniciar();
-                estado.Text = "✔ Funcionando en http://127.0.0.1:" + Servidor.PUERTO + " (solo este equipo) · versión 1.4.0";
+                estado.Text = "✔ Funcionando en http://127.0.0.1:" + Servidor.PUERTO + " (solo este equipo) · versión " + Servidor.VERSION;
                 estado.ForeColor = Color.FromArgb(15, 106, 60);
             }
             catch (Exception ex)
