@@ -74,14 +74,14 @@ namespace RalveLor.Impresion
                     foreach (GatewayIPAddressInformation gw in prop.GatewayAddresses)
                         if (gw.Address.ToString() != "0.0.0.0") conRed = true;
 
-                    bool cableada = (ni.NetworkInterfaceType == NetworkInterfaceType.Ethernet
-                                  || ni.NetworkInterfaceType == NetworkInterfaceType.Wireless80211
-                                  || ni.NetworkInterfaceType == NetworkInterfaceType.GigabitEthernet)
+                    bool real = (ni.NetworkInterfaceType == NetworkInterfaceType.Ethernet
+                              || ni.NetworkInterfaceType == NetworkInterfaceType.Wireless80211
+                              || ni.NetworkInterfaceType == NetworkInterfaceType.GigabitEthernet)
                         && !Regex.IsMatch((ni.Description ?? "") + " " + (ni.Name ?? ""),
                             "virtual|vmware|hyper-v|vethernet|zerotier|radmin|tap-|tun |tunnel|bluetooth|wan miniport|loopback|vpn|npcap|wsl",
                             RegexOptions.IgnoreCase);
 
-                    bool estable = conRed && cableada;   // Ethernet/Wi‑Fi real, con puerta de enlace
+                    bool estable = conRed && real;   // Ethernet/Wi‑Fi real, con puerta de enlace
 
                     if (estable) macs.Add(mac); else macsOtras.Add(mac);
                     foreach (UnicastIPAddressInformation ua in prop.UnicastAddresses)
