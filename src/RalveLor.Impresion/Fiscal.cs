@@ -125,7 +125,7 @@ namespace RalveLor.Impresion
     {
         class Contadores { public long facturas, notas, z; }
 
-        static string Ser(Maquina m)
+        static string Serial(Maquina m)
         {
             if (!string.IsNullOrEmpty(m.serial)) return m.serial;
             string puerto = new string((m.puerto ?? "").ToUpperInvariant().ToCharArray()).Replace("/", "").Replace("\\", "").Replace(":", "").Replace(".", "");
@@ -134,9 +134,9 @@ namespace RalveLor.Impresion
         static string Archivo(Maquina m)
         {
             string carpeta = Path.GetFullPath(Fiscal.CarpetaDatos()).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            string archivo = Path.GetFullPath(Path.Combine(carpeta, "fiscal_sim_" + Ser(m) + ".json"));
+            string archivo = Path.GetFullPath(Path.Combine(carpeta, "fiscal_sim_" + Serial(m) + ".json"));
             if (!string.Equals(Path.GetDirectoryName(archivo), carpeta, StringComparison.OrdinalIgnoreCase))
-                throw new ArgumentException("Serial de máquina inválido: " + Ser(m));
+                throw new ArgumentException("Serial de máquina inválido: " + Serial(m));
             return archivo;
         }
         static Contadores Leer(Maquina m)
@@ -162,7 +162,7 @@ namespace RalveLor.Impresion
         {
             return new ResultadoFiscal {
                 ok = true,
-                serial = Ser(m),
+                serial = Serial(m),
                 fecha = Ahora(),
                 z = Num(e.z + 1),
                 ultima_factura = e.facturas > 0 ? Num(e.facturas) : null,
@@ -194,7 +194,7 @@ namespace RalveLor.Impresion
                 var refd = carga.TryGetValue("referencia", out o) ? o as Dictionary<string, object> : null;
                 if (refd == null || string.IsNullOrEmpty(Maquina.Txt(refd, "numero_fiscal")) || string.IsNullOrEmpty(Maquina.Txt(refd, "serial")))
                     return ResultadoFiscal.Falla("La nota de crédito exige el número fiscal y el serial de la factura original.");
-                if (!string.Equals(Maquina.Txt(refd, "serial"), Ser(m), StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(Maquina.Txt(refd, "serial"), Serial(m), StringComparison.OrdinalIgnoreCase))
                     return ResultadoFiscal.Falla("La factura original se imprimió en otra máquina (" + Maquina.Txt(refd, "serial") + "): la nota de crédito debe hacerse en esa misma máquina.");
             }
             var cont = Leer(m);
