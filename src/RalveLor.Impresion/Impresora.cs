@@ -127,12 +127,12 @@ namespace RalveLor.Impresion
         {
             PaperSize mejor = null;
             bool hayCustom = false;
-            foreach (PaperSize ps2 in ps.PaperSizes)
+            foreach (PaperSize papel in ps.PaperSizes)
             {
-                if (ps2.Kind == PaperKind.Custom) { hayCustom = true; continue; }
-                double w = ps2.Width * 0.254, h = ps2.Height * 0.254;        // centésimas → mm
+                if (papel.Kind == PaperKind.Custom) { hayCustom = true; continue; }
+                double w = papel.Width * 0.254, h = papel.Height * 0.254;      // centésimas → mm
                 if (Math.Abs(w - anchoMm) <= 3 && h + 0.5 >= altoMm)
-                    if (mejor == null || ps2.Height < mejor.Height) mejor = ps2;
+                    if (mejor == null || papel.Height < mejor.Height) mejor = papel;
             }
             if (mejor != null) return mejor;
             if (hayCustom) return new PaperSize("RalveLor", Centesimas(anchoMm), Centesimas(altoMm));
