@@ -128,7 +128,7 @@ namespace RalveLor.Impresion
         static string Serial(Maquina m)
         {
             if (!string.IsNullOrEmpty(m.serial)) return m.serial;
-            string puerto = new string((m.puerto ?? "").ToUpperInvariant().ToCharArray()).Replace("/", "").Replace("\\", "").Replace(":", "").Replace(".", "");
+            string puerto = (m.puerto ?? "").ToUpperInvariant().Replace("/", "").Replace("\\", "").Replace(":", "").Replace(".", "");
             return "SIM-" + (puerto.Length > 0 ? puerto : "0001");
         }
         static string Archivo(Maquina m)

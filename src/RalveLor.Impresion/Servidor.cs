@@ -123,8 +123,7 @@ namespace RalveLor.Impresion
         static void InfoEquipo(Dictionary<string, object> r)
         {
             // Lo mismo que firma el endpoint de identidad.
-            Dictionary<string, object> id = Identidad();
-            foreach (KeyValuePair<string, object> kv in id)
+            foreach (KeyValuePair<string, object> kv in Identidad())
                 if (kv.Key != "equipo") r[kv.Key] = kv.Value;
             r["identidad_firmada"] = true;
         }
@@ -305,8 +304,7 @@ namespace RalveLor.Impresion
                                 Responder(ns, 400, origen, "{\"error\":\"Falta el desafío del servidor\"}");
                                 return;
                             }
-                            JavaScriptSerializer js = new JavaScriptSerializer();
-                            Responder(ns, 200, origen, js.Serialize(IdentidadFirmada(desafio)));
+                            Responder(ns, 200, origen, new JavaScriptSerializer().Serialize(IdentidadFirmada(desafio)));
                         }
                         catch (Exception ex)
                         {
@@ -336,8 +334,7 @@ namespace RalveLor.Impresion
                         catch (Exception ex)
                         {
                             registrar("Error al imprimir en " + t.impresora + ": " + ex.Message);
-                            Dictionary<string, object> err = new Dictionary<string, object> { { "error", ex.Message } };
-                            Responder(ns, 500, origen, js.Serialize(err));
+                            Responder(ns, 500, origen, js.Serialize(new Dictionary<string, object> { { "error", ex.Message } }));
                         }
                         return;
                     }
